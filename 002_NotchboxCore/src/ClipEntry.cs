@@ -121,3 +121,8 @@ public sealed class ClipEntry
         try { return Path.IsPathRooted(path); } catch (ArgumentException) { return false; }
     }
 }
+
+/// <summary>
+/// Text comes first, so FromText leaves Kind at its default.
+/// </summary>
+public enum ClipKind { Text, Image, Files }

@@ -113,3 +113,10 @@ public sealed class FocusTimer
     /// </summary>
     public static string Format(double seconds) { var time = TimeSpan.FromSeconds(Math.Max(0, Math.Ceiling(seconds))); return time.TotalHours >= 1 ? $"{(int)time.TotalHours:00}:{time:mm\\:ss}" : time.ToString(@"mm\:ss"); }
 }
+
+/// <summary>
+/// Focus comes first, so the default selection is a focus session.
+/// </summary>
+public enum TimerPhase { Focus, ShortBreak, LongBreak }
+
+public enum TimerStatus { Idle, Running, Paused, Finished }
