@@ -5,7 +5,7 @@ namespace Notchbox.Windows;
 
 internal sealed class PreferencesEffects(Func<nint> window)
 {
-    private const int ShortcutId = 20034;
+    public const int ShortcutId = 20034;
 
     public bool RegisterShortcut(AppSettings settings)
     {

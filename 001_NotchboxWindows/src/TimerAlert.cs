@@ -93,9 +93,9 @@ namespace Notchbox.Windows
         {
             using (var enumerator = new MMDeviceEnumerator())
                 using (var device = enumerator.GetDevice(deviceId))
-                using (var manager = device.AudioSessionManager)
                 {
-                    var sessions = manager.Sessions;
+                    // AudioSessionManager is not IDisposable in NAudio 2.2.1, so it takes no using.
+                    var sessions = device.AudioSessionManager.Sessions;
                     for (int i = 0; i < sessions.Count; i++) using (var session = sessions[i]) action(session);
                 }
         }
