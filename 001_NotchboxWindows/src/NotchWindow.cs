@@ -112,7 +112,8 @@ internal sealed partial class NotchWindow : Window
             SetOpen(true);
             Activate();
         }
-        else if (id == Native.WmClipboardUpdate) CaptureClipboard();
+        // Read after the message returns, since the owner may render its data on request.
+        else if (id == Native.WmClipboardUpdate) Dispatcher.BeginInvoke(new Action(CaptureClipboard));
         return IntPtr.Zero;
     }
 
