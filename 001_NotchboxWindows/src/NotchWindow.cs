@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -278,7 +279,8 @@ internal sealed partial class NotchWindow : Window
         var overCenter = !open && cursor.X >= band.Left && cursor.X < band.Right;
         if (visibility.Update(overTopBand, overCenter, open, draggingFiles, now)) ShowState();
         var inside = (open ? panel : notch).IsVisible && ScreenRect(open ? panel : notch).Contains(cursor.X, cursor.Y);
-        if (hover.Update(inside, openMenu?.IsOpen == true, now)) ShowState();
+        // An open menu or drop-down holds the mouse and may reach past the panel: it stays open.
+        if (hover.Update(inside, openMenu?.IsOpen == true || Mouse.Captured is not null, now)) ShowState();
         if (hover.IsOpen && !IsActive)
         {
             var area = ScreenRect(panel);
