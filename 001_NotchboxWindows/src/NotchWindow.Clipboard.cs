@@ -195,7 +195,7 @@ internal sealed partial class NotchWindow
     /// </summary>
     private void ShowEntries()
     {
-        if (!hover.IsOpen || settingsOpen || settings.SelectedTab != 1) return;
+        if (!TabShown(1)) return;
         var shown = history.Entries.Where(e => e.MatchesFilter(settings.ClipboardFilter) && e.Matches(search)).ToList();
         if (shown.Count == 0)
         {

@@ -58,12 +58,13 @@ internal sealed partial class NotchWindow
 
     private void ShowTimerFace(DateTime now)
     {
-        var remaining = FocusTimer.Format(timer.Remaining(now));
+        var seconds = timer.Remaining(now);
+        var remaining = FocusTimer.Format(seconds);
         var active = timer.Status is TimerStatus.Running or TimerStatus.Paused;
         compactTimer.Text = active ? remaining : "";
         compactTimer.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
         rollingClock?.Update(remaining, Ui.AnimationsEnabled);
-        if (dial is not null) dial.Fraction = timer.Remaining(now) / timer.ActiveSeconds;
+        if (dial is not null) dial.Fraction = seconds / timer.ActiveSeconds;
     }
 
     private UIElement CompactTimer()

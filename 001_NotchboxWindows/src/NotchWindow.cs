@@ -237,10 +237,12 @@ internal sealed partial class NotchWindow : Window
         ShowTab();
     }
 
+    private bool TabShown(int tab) => hover.IsOpen && !settingsOpen && settings.SelectedTab == tab;
+
     /// <summary>
     /// Redraws the tab when it is the one on screen.
     /// </summary>
-    private void ShowTabIf(int tab) { if (hover.IsOpen && !settingsOpen && settings.SelectedTab == tab) ShowTab(); }
+    private void ShowTabIf(int tab) { if (TabShown(tab)) ShowTab(); }
 
     private void Notice(string text)
     {
@@ -274,17 +276,19 @@ internal sealed partial class NotchWindow : Window
         Native.GetCursorPos(out var cursor);
         var open = hover.IsOpen;
         // The top band is the monitor's top edge as high as the notch; beside the notch it hides it.
-        var band = open ? Rect.Empty : ScreenRect(notch);
-        var overTopBand = !open && cursor.Y >= screen.Top && cursor.Y < band.Bottom && cursor.X >= screen.Left && cursor.X < screen.Right;
-        var overCenter = !open && cursor.X >= band.Left && cursor.X < band.Right;
+        var shown = open ? panel : notch;
+        var area = ScreenRect(shown);
+        var overTopBand = !open && cursor.Y >= screen.Top && cursor.Y < area.Bottom && cursor.X >= screen.Left && cursor.X < screen.Right;
+        var overCenter = !open && cursor.X >= area.Left && cursor.X < area.Right;
         if (visibility.Update(overTopBand, overCenter, open, draggingFiles, now)) ShowState();
-        var inside = (open ? panel : notch).IsVisible && ScreenRect(open ? panel : notch).Contains(cursor.X, cursor.Y);
+        // A hidden notch keeps its place in the layout, so the rectangle still holds.
+        var inside = shown.IsVisible && area.Contains(cursor.X, cursor.Y);
         // An open menu or drop-down holds the mouse and may reach past the panel: it stays open.
         if (hover.Update(inside, openMenu?.IsOpen == true || Mouse.Captured is not null, now)) ShowState();
         if (hover.IsOpen && !IsActive)
         {
-            var area = ScreenRect(panel);
-            wheel.SetBounds(handle, (int)area.Left, (int)area.Top, (int)area.Right, (int)area.Bottom);
+            var bounds = ScreenRect(panel);
+            wheel.SetBounds(handle, (int)bounds.Left, (int)bounds.Top, (int)bounds.Right, (int)bounds.Bottom);
         }
         else wheel.Clear();
         ClipboardFrame();
