@@ -182,7 +182,7 @@ internal sealed partial class NotchWindow
         var row = new WrapPanel { Margin = new Thickness(0, 8, 0, 4) };
         foreach (var choice in choices)
         {
-            var chip = Ui.Chip(choice.Title, () => { select(choice.Key); SaveSettings(); ShowTab(); }, choice.Key == current);
+            var chip = Ui.Chip(choice.Title, () => { select(choice.Key); SaveSettings(); ShowContent(); }, choice.Key == current);
             chip.Margin = new Thickness(0, 0, 6, 4);
             row.Children.Add(chip);
         }

@@ -25,9 +25,12 @@ internal sealed partial class NotchWindow
     private List<MusicApplication>? musicApps;
     private bool musicAppsAsked;
     /// <summary>
-    /// The tab is drawn again every second, so the artwork is decoded once a track.
+    /// The tab is drawn again on each play, pause or command, so the artwork is decoded once a track.
     /// </summary>
     private (string Identity, BitmapSource? Image) artwork = ("", null);
+    // What the media view on screen was built for, and the parts that follow the position in place.
+    private (string? Track, bool Playing, bool Toggle, bool Previous, bool Next, bool Seek, TimeSpan Duration, bool Sending, bool Loading) mediaShown;
+    private (TextBlock Elapsed, ColumnDefinition Played, ColumnDefinition Unplayed)? mediaPosition;
 
     private void StartMedia()
     {
@@ -36,7 +39,9 @@ internal sealed partial class NotchWindow
         media.Changed += () =>
         {
             ShowBars();
-            ShowTabIf(0);
+            if (!TabShown(0)) return;
+            // While a track plays on, only its position moves: the buttons under the mouse stay.
+            if (MediaState() == mediaShown) ShowPosition(); else ShowContent();
         };
         media.Notice += Notice;
         mediaRefresh.Tick += (_, _) => Run(media.RefreshAsync());
@@ -73,8 +78,20 @@ internal sealed partial class NotchWindow
         bars.InvalidateVisual();
     }
 
+    /// <summary>
+    /// Everything that the media view shows besides the position.
+    /// </summary>
+    private (string?, bool, bool, bool, bool, bool, TimeSpan, bool, bool) MediaState()
+    {
+        var current = media.Current;
+        return (current?.Identity, current?.IsPlaying == true, current?.CanToggle == true, current?.CanPrevious == true,
+            current?.CanNext == true, current?.CanSeek == true, current?.Duration ?? TimeSpan.Zero, media.IsSending, media.IsLoading);
+    }
+
     private UIElement MediaView()
     {
+        mediaShown = MediaState();
+        mediaPosition = null;
         var view = new StackPanel();
         var current = media.Current;
         if (current is null)
@@ -133,12 +150,10 @@ internal sealed partial class NotchWindow
     /// </summary>
     private UIElement Progress(MediaSnapshot current)
     {
-        var position = media.PositionAt(DateTime.UtcNow);
         var duration = current.Duration.TotalSeconds;
-        var fraction = duration > 0 ? Math.Min(1, position / duration) : 0;
         var track = new Grid { Height = 16, Background = Brushes.Transparent, Margin = new Thickness(10, 0, 10, 0) };
-        track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(fraction, GridUnitType.Star) });
-        track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1 - fraction, GridUnitType.Star) });
+        track.ColumnDefinitions.Add(new ColumnDefinition());
+        track.ColumnDefinitions.Add(new ColumnDefinition());
         var rail = new Border { Height = 4, CornerRadius = new CornerRadius(2), Background = Ui.Tint(Ui.Foreground, 0.13) };
         Grid.SetColumnSpan(rail, 2);
         track.Children.Add(rail);
@@ -149,7 +164,9 @@ internal sealed partial class NotchWindow
             track.MouseLeftButtonUp += (_, e) => Run(media.SeekAsync(
                 TimeSpan.FromSeconds(e.GetPosition(track).X / track.ActualWidth * duration), current.Identity));
         }
-        var start = Ui.Text(FocusTimer.Format(position), 11, Ui.Muted);
+        var start = Ui.Text("", 11, Ui.Muted);
+        mediaPosition = (start, track.ColumnDefinitions[0], track.ColumnDefinitions[1]);
+        ShowPosition();
         var end = Ui.Text(duration > 0 ? FocusTimer.Format(duration) : "", 11, Ui.Muted);
         var row = new DockPanel { Margin = new Thickness(0, 14, 0, 10) };
         DockPanel.SetDock(start, Dock.Left);
@@ -158,6 +175,20 @@ internal sealed partial class NotchWindow
         row.Children.Add(end);
         row.Children.Add(track);
         return row;
+    }
+
+    /// <summary>
+    /// Moves the elapsed time and the played part of the track without building them again.
+    /// </summary>
+    private void ShowPosition()
+    {
+        if (mediaPosition is not { } shown || media.Current is not { } current) return;
+        var position = media.PositionAt(DateTime.UtcNow);
+        var duration = current.Duration.TotalSeconds;
+        var fraction = duration > 0 ? Math.Min(1, position / duration) : 0;
+        shown.Elapsed.Text = FocusTimer.Format(position);
+        shown.Played.Width = new GridLength(fraction, GridUnitType.Star);
+        shown.Unplayed.Width = new GridLength(1 - fraction, GridUnitType.Star);
     }
 
     /// <summary>

@@ -149,6 +149,6 @@ internal sealed partial class NotchWindow
         if (cancelAlert) alert.Cancel();
         change(DateTime.UtcNow);
         SaveTimer();
-        ShowTab();
+        ShowContent();
     }
 }

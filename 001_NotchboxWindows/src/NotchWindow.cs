@@ -221,13 +221,19 @@ internal sealed partial class NotchWindow : Window
             tabs.Children.Add(Ui.Tab(TabNames[tab], () => SelectTab(tab), !settingsOpen && settings.SelectedTab == tab));
         }
         header.Children.Add(tabs);
-        scroll.Content = settingsOpen ? SettingsView() : settings.SelectedTab switch
-        {
-            0 => MediaView(),
-            1 => ClipboardView(),
-            _ => TimerView()
-        };
+        ShowContent();
     }
+
+    /// <summary>
+    /// Replaces only the scrolled content: a button of the tab row that is rebuilt under a press
+    /// loses its click.
+    /// </summary>
+    private void ShowContent() => scroll.Content = settingsOpen ? SettingsView() : settings.SelectedTab switch
+    {
+        0 => MediaView(),
+        1 => ClipboardView(),
+        _ => TimerView()
+    };
 
     private void SelectTab(int tab)
     {
@@ -242,7 +248,7 @@ internal sealed partial class NotchWindow : Window
     /// <summary>
     /// Redraws the tab when it is the one on screen.
     /// </summary>
-    private void ShowTabIf(int tab) { if (TabShown(tab)) ShowTab(); }
+    private void ShowTabIf(int tab) { if (TabShown(tab)) ShowContent(); }
 
     private void Notice(string text)
     {
