@@ -64,7 +64,7 @@ internal sealed partial class NotchWindow
         compactTimer.Text = active ? remaining : "";
         compactTimer.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
         rollingClock?.Update(remaining, Ui.AnimationsEnabled);
-        if (dial is not null) dial.Fraction = seconds / timer.ActiveSeconds;
+        if (dial is not null) dial.Fraction = active ? seconds / timer.ActiveSeconds : 1;
     }
 
     private UIElement CompactTimer()
