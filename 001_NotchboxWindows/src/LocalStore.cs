@@ -50,7 +50,7 @@ namespace Notchbox.Windows
                         if (value == null) throw new SerializationException("Пустой файл данных.");
                         // The value came from the backup, so the next write must not turn the
                         // broken main file into the new backup.
-                        if (suffix.Length > 0) recovered.Add(name);
+                        if (suffix.Length > 0) lock (gate) recovered.Add(name);
                         return value;
                     }
                 }
@@ -93,14 +93,21 @@ namespace Notchbox.Windows
                 }
                 if (File.Exists(path))
                 {
-                    bool preserve = recovered.Contains(name);
+                    bool preserve;
+                    // Load adds to the set on the UI thread while this runs in the background.
+                    lock (gate) preserve = recovered.Contains(name);
                     // The unreadable file is kept under a unique name so it does not replace the
                     // good backup the data was recovered from.
                     string backup = preserve ? path + ".unreadable-" + Guid.NewGuid().ToString("N") : path + ".bak";
                     File.Replace(staged, path, backup);
-                    if (preserve) recovered.Remove(name);
+                    if (preserve) lock (gate) recovered.Remove(name);
                 }
-                else File.Move(staged, path);
+                else
+                {
+                    File.Move(staged, path);
+                    // The main file is good again, so the next write backs it up as usual.
+                    lock (gate) recovered.Remove(name);
+                }
             }
             catch (Exception e) when (IsStorageError(e))
             {

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
@@ -28,7 +29,8 @@ internal static class ShellThumbnail
     }
 
     /// <summary>
-    /// With PreserveSig false, a failing HRESULT throws COMException, which Read turns into null.
+    /// With PreserveSig false, a failing HRESULT throws: COMException, or the mapped exception for a
+    /// missing file, denied access or a bad path. Read turns each of them into null.
     /// </summary>
     [DllImport("shell32.dll", CharSet = CharSet.Unicode, PreserveSig = false)]
     private static extern void SHCreateItemFromParsingName(
@@ -55,7 +57,8 @@ internal static class ShellThumbnail
             source.Freeze();
             return source;
         }
-        catch (COMException) { return null; }
+        catch (Exception exception) when (exception is COMException or IOException or UnauthorizedAccessException
+            or ArgumentException) { return null; }
         finally
         {
             // The bitmap handle and the COM object are released here on every path, including

@@ -91,7 +91,9 @@ static class Ui
         // The name is set from the text because IconButton later replaces Content with an icon.
         // The automation name keeps the title.
         System.Windows.Automation.AutomationProperties.SetName(button, text);
-        var border = new FrameworkElementFactory(typeof(System.Windows.Controls.Border));
+        // The triggers below target this element by the name "border": a setter on the button itself
+        // would lose to the BorderBrush set on it here and by callers.
+        var border = new FrameworkElementFactory(typeof(System.Windows.Controls.Border)) { Name = "border" };
         border.SetValue(System.Windows.Controls.Border.CornerRadiusProperty, new CornerRadius(radius));
         // The border binds to the button's own properties. Background, BorderBrush and
         // BorderThickness set later, by IconButton, Tab, Chip or callers, still reach the drawn
@@ -108,7 +110,7 @@ static class Ui
         border.AppendChild(presenter);
         var template = new System.Windows.Controls.ControlTemplate(typeof(System.Windows.Controls.Button)) { VisualTree = border };
         var hover = new System.Windows.Trigger { Property = System.Windows.UIElement.IsMouseOverProperty, Value = true };
-        hover.Setters.Add(new System.Windows.Setter(System.Windows.Controls.Control.BorderBrushProperty, Tint(Foreground, 0.12)));
+        hover.Setters.Add(new System.Windows.Setter(System.Windows.Controls.Border.BorderBrushProperty, Tint(Foreground, 0.12), "border"));
         template.Triggers.Add(hover);
         var pressed = new System.Windows.Trigger { Property = System.Windows.Controls.Primitives.ButtonBase.IsPressedProperty, Value = true };
         pressed.Setters.Add(new System.Windows.Setter(System.Windows.UIElement.OpacityProperty, 0.55));
@@ -118,7 +120,7 @@ static class Ui
         disabled.Setters.Add(new System.Windows.Setter(System.Windows.UIElement.OpacityProperty, 0.3));
         template.Triggers.Add(disabled);
         var focused = new System.Windows.Trigger { Property = System.Windows.UIElement.IsKeyboardFocusedProperty, Value = true };
-        focused.Setters.Add(new System.Windows.Setter(System.Windows.Controls.Control.BorderBrushProperty, Tint(Accent, 0.65)));
+        focused.Setters.Add(new System.Windows.Setter(System.Windows.Controls.Border.BorderBrushProperty, Tint(Accent, 0.65), "border"));
         template.Triggers.Add(focused);
         button.Template = template;
         button.Click += (_, _) => action();
@@ -389,7 +391,9 @@ static class Ui
         content.Children.Add(text);
         var item = new System.Windows.Controls.MenuItem { Header = content, Height = 32, MinWidth = 190, Padding = new Thickness(10, 0, 10, 0) };
         item.Background = selected ? Tint(Accent, 0.12) : Brushes.Transparent;
-        var border = new FrameworkElementFactory(typeof(System.Windows.Controls.Border));
+        // The highlight trigger targets this element by the name "border", so it outranks the
+        // Background set on the item above.
+        var border = new FrameworkElementFactory(typeof(System.Windows.Controls.Border)) { Name = "border" };
         border.SetValue(System.Windows.Controls.Border.CornerRadiusProperty, new CornerRadius(7));
         border.SetBinding(System.Windows.Controls.Border.BackgroundProperty, new Binding("Background") { RelativeSource = RelativeSource.TemplatedParent });
         var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
@@ -400,7 +404,7 @@ static class Ui
         border.AppendChild(presenter);
         var template = new System.Windows.Controls.ControlTemplate(typeof(System.Windows.Controls.MenuItem)) { VisualTree = border };
         var highlighted = new System.Windows.Trigger { Property = System.Windows.Controls.MenuItem.IsHighlightedProperty, Value = true };
-        highlighted.Setters.Add(new Setter(Control.BackgroundProperty, Hover));
+        highlighted.Setters.Add(new Setter(System.Windows.Controls.Border.BackgroundProperty, Hover, "border"));
         template.Triggers.Add(highlighted);
         item.Template = template;
         item.Click += (_, _) => action();
