@@ -84,10 +84,10 @@ public sealed class AppSettings
         Offset = Math.Max(-2000, Math.Min(2000, Offset));
         SelectedTab = Math.Max(0, Math.Min(2, SelectedTab));
         if (Theme is not ("dark" or "light")) Theme = "system";
-        if (ClipboardLayout is not ("grid" or "list")) ClipboardLayout = "cards";
+        if (ClipboardLayout is not ("list" or "cards")) ClipboardLayout = "grid";
         if (ClipboardFilter is not ("text" or "images" or "files" or "links" or "pinned")) ClipboardFilter = "all";
         Monitor ??= ""; ScreenshotFolder ??= "";
-        if ((HotkeyModifiers & ~7u) != 0 || HotkeyModifiers == 0 || HotkeyKey is < 0x30 or > 0x5A)
+        if ((HotkeyModifiers & ~7u) != 0 || HotkeyModifiers == 0 || (HotkeyKey is not (>= 0x30 and <= 0x39) and not (>= 0x41 and <= 0x5A)))
         { HotkeyModifiers = 3; HotkeyKey = 0x56; }
     }
 }

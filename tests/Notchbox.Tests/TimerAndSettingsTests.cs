@@ -80,7 +80,7 @@ public class TimerAndSettingsTests
         };
         settings.Normalize();
         Assert.Equal((80, 64, 2000, 2), (settings.NotchWidth, settings.NotchHeight, settings.Offset, settings.SelectedTab));
-        Assert.Equal(("system", "cards", "all", ""), (settings.Theme, settings.ClipboardLayout, settings.ClipboardFilter, settings.Monitor));
+        Assert.Equal(("system", "grid", "all", ""), (settings.Theme, settings.ClipboardLayout, settings.ClipboardFilter, settings.Monitor));
         Assert.Equal((3u, 0x56u), (settings.HotkeyModifiers, settings.HotkeyKey));
     }
 
