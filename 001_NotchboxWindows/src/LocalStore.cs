@@ -100,14 +100,10 @@ namespace Notchbox.Windows
                     // good backup the data was recovered from.
                     string backup = preserve ? path + ".unreadable-" + Guid.NewGuid().ToString("N") : path + ".bak";
                     File.Replace(staged, path, backup);
-                    if (preserve) lock (gate) recovered.Remove(name);
                 }
-                else
-                {
-                    File.Move(staged, path);
-                    // The main file is good again, so the next write backs it up as usual.
-                    lock (gate) recovered.Remove(name);
-                }
+                else File.Move(staged, path);
+                // Either way the main file is good again, so the next write backs it up as usual.
+                lock (gate) recovered.Remove(name);
             }
             catch (Exception e) when (IsStorageError(e))
             {

@@ -58,6 +58,13 @@ public sealed class AppSettings
     public AppSettings Copy() => (AppSettings)MemberwiseClone();
 
     /// <summary>
+    /// The key must be a digit or a letter; modifiers may use only the lowest three bits and must
+    /// not be zero. Validate rejects such a pair and Normalize replaces it, by this one rule.
+    /// </summary>
+    private bool HotkeyInvalid => (HotkeyKey is not (>= 0x30 and <= 0x39) and not (>= 0x41 and <= 0x5A)) ||
+        HotkeyModifiers == 0 || (HotkeyModifiers & ~7u) != 0;
+
+    /// <summary>
     /// Returns null when valid. Otherwise returns the first user-facing message, checked in this
     /// order.
     /// </summary>
@@ -66,9 +73,7 @@ public sealed class AppSettings
         if (NotchWidth < MinimumNotchWidth || NotchWidth > MaximumNotchWidth) return "Ширина: число от 80 до 420.";
         if (NotchHeight < MinimumNotchHeight || NotchHeight > MaximumNotchHeight) return "Высота: число от 24 до 64.";
         if (Offset is < -2000 or > 2000) return "Смещение: число от −2000 до 2000.";
-        // Modifiers may use only the lowest three bits and must not be zero.
-        if ((HotkeyKey is not (>= 0x30 and <= 0x39) and not (>= 0x41 and <= 0x5A)) ||
-            HotkeyModifiers == 0 || (HotkeyModifiers & ~7u) != 0)
+        if (HotkeyInvalid)
             return "Выберите сочетание Ctrl, Alt или Shift с буквой или цифрой.";
         return null;
     }
@@ -87,7 +92,7 @@ public sealed class AppSettings
         if (ClipboardLayout is not ("list" or "cards")) ClipboardLayout = "grid";
         if (ClipboardFilter is not ("text" or "images" or "files" or "links" or "pinned")) ClipboardFilter = "all";
         Monitor ??= ""; ScreenshotFolder ??= "";
-        if ((HotkeyModifiers & ~7u) != 0 || HotkeyModifiers == 0 || (HotkeyKey is not (>= 0x30 and <= 0x39) and not (>= 0x41 and <= 0x5A)))
+        if (HotkeyInvalid)
         { HotkeyModifiers = 3; HotkeyKey = 0x56; }
     }
 }
