@@ -39,7 +39,8 @@ public sealed class ClipEntry
     public bool CanImport => IsValid && (Files.Length == 0
         ? (Kind == ClipKind.Image ? Png!.Length <= MaximumImageBytes : !string.IsNullOrWhiteSpace(Text) && Size <= MaximumTextBytes)
         : Files.Length <= MaximumFileCount && Size <= MaximumTextBytes);
-    public string Title => Files.Length == 0 ? Kind == ClipKind.Image ? "Изображение" : Text : Path.GetFileName(Files[0]); public static ClipEntry FromText(string value) => Make(new() { Text = value });
+    public string Title => Files.Length == 0 ? Kind == ClipKind.Image ? "Изображение" : Text : Path.GetFileName(Files[0]);
+    public static ClipEntry FromText(string value) => Make(new() { Text = value });
     public static ClipEntry FromImage(byte[] png) => Make(new() { Kind = ClipKind.Image, Png = png });
     public static ClipEntry FromFiles(IEnumerable<string> paths)
     {

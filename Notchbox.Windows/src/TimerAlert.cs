@@ -34,7 +34,7 @@ namespace Notchbox.Windows
                     using (var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia)) deviceId = device.ID;
                 // Only sessions of other processes that are audible and not system sounds are
                 // ducked, to 30% of their level; a session at 0.80 drops to 0.24.
-                WithSessions(s => { if ((long)s.GetProcessID != System.Diagnostics.Process.GetCurrentProcess().Id && !s.IsSystemSoundsSession && !s.SimpleAudioVolume.Mute) { var volume=s.SimpleAudioVolume.Volume; backups.Add(new VolumeBackup{Session=s.GetSessionInstanceIdentifier,Device=deviceId,Original=volume,Ducked=volume*.30f}); }}, deviceId);
+                WithSessions(s => { if (s.GetProcessID != System.Diagnostics.Process.GetCurrentProcess().Id && !s.IsSystemSoundsSession && !s.SimpleAudioVolume.Mute) { var volume=s.SimpleAudioVolume.Volume; backups.Add(new VolumeBackup{Session=s.GetSessionInstanceIdentifier,Device=deviceId,Original=volume,Ducked=volume*.30f}); }}, deviceId);
                 // The backup is on disk before any volume changes, so a crash while ducked leaves
                 // a file that the constructor restores on the next start.
                 Directory.CreateDirectory(Log.Folder); using (var f = File.Create(BackupPath)) new DataContractJsonSerializer(typeof(List<VolumeBackup>)).WriteObject(f, backups);
@@ -45,7 +45,7 @@ namespace Notchbox.Windows
         /// Each Play takes a new generation, so a superseded PlayAsync finds a mismatch in its
         /// finally and leaves the newer playback and the ducking alone.
         /// </summary>
-        public void Play() { if (playback != null) Cancel(); playback = new CancellationTokenSource(); Prepare(); var cancellation = playback.Token; var version = ++generation; _ = PlayAsync(cancellation, version); }
+        public void Play() { if (playback != null) Cancel(); playback = new CancellationTokenSource(); Prepare(); _ = PlayAsync(playback.Token, ++generation); }
         private async Task PlayAsync(CancellationToken cancellation, int version)
         {
             // SoundPlayer.Play returns at once; the 1600 ms wait covers the 1.5 s tone before
